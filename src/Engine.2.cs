@@ -1,0 +1,430 @@
+/*
+ * Holds the avatar template table and the per-template lookup tables, plus nested workers that
+ * bake preview frames and render export frames. A BakeJob works on a background thread. It scales
+ * a copy of the photo-composited source to a bake size and warps it for each phase. It then draws
+ * effects over each frame and hands finished lists to the UI thread through PostToUi. Each
+ * hand-off is accepted only if bakeGen still matches the job's generation. Export splits 132
+ * frames into chunks of at most 12, turns each frame into a BGRA byte buffer, and requires frame 0
+ * to have transparent corners.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using SD = System.Drawing;
+using SDI = System.Drawing.Imaging;
+using SDD = System.Drawing.Drawing2D;
+using Color = System.Drawing.Color;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
+
+namespace FendeTia
+{
+    // 模板表 + 渲染/导出管线。
+    internal partial class Engine
+    {
+        /// <summary>
+        /// Each row is one template keyed by File. Most rows repeat Cx, Cy and R in PhotoCx,
+        /// PhotoCy and PhotoR. The g01 to g03 rows give the photo circle its own centre and radius,
+        /// and only g01 sets TextScale. Wing rows use Rout 1.05 and give Field, Lmax and Amp; the a
+        /// and v wing rows also set Rs. Non-wing rows use 1.02 for both Rout and DiscR. The h and b
+        /// rows are wide banners with Field "H", and the b rows set Amp to 0.
+        /// </summary>
+        public static readonly Tpl[] Tpls = new Tpl[]{
+new Tpl{File="a01",Name="粉蓝羽翼",W=1000,H=892,Cx=498,Cy=462,R=304,Ty=812,Tx=498,PhotoCx=498,PhotoCy=462,PhotoR=304,Wing=true,Rout=1.05,DiscR=1.06,Field="D",Lmax=536.8,Rs=1.1,Amp=45},
+new Tpl{File="a02",Name="粉花翅膀",W=1000,H=940,Cx=500,Cy=458,R=283,Ty=861,Tx=500,PhotoCx=500,PhotoCy=458,PhotoR=283,Wing=true,Rout=1.05,DiscR=1.29,Field="D",Lmax=534.8,Rs=1.25,Amp=53},
+new Tpl{File="a03",Name="金环白翅",W=1000,H=878,Cx=498,Cy=426,R=252,Ty=754,Tx=498,PhotoCx=498,PhotoCy=426,PhotoR=252,Wing=true,Rout=1.05,DiscR=1.21,Field="D",Lmax=486.8,Rs=1.25,Amp=47},
+new Tpl{File="a04",Name="粉羽翼",W=1000,H=841,Cx=498,Cy=414,R=258,Ty=703,Tx=498,PhotoCx=498,PhotoCy=414,PhotoR=258,Wing=true,Rout=1.05,DiscR=1.12,Field="D",Lmax=533.3,Rs=1.2,Amp=42},
+new Tpl{File="a05",Name="白金浮雕",W=1000,H=1073,Cx=500,Cy=495,R=325,Ty=892,Tx=500,PhotoCx=500,PhotoCy=495,PhotoR=325,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a06",Name="紫蓝光环",W=1000,H=925,Cx=512,Cy=438,R=336,Ty=804,Tx=512,PhotoCx=512,PhotoCy=438,PhotoR=336,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a07",Name="粉兔星星",W=1000,H=1207,Cx=509,Cy=615,R=347,Ty=1014,Tx=509,PhotoCx=509,PhotoCy=615,PhotoR=347,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a08",Name="藤蔓花环",W=1000,H=1051,Cx=499,Cy=488,R=371,Ty=954,Tx=499,PhotoCx=499,PhotoCy=488,PhotoR=371,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a09",Name="金框玫瑰",W=1000,H=1140,Cx=498,Cy=598,R=337,Ty=1033,Tx=498,PhotoCx=498,PhotoCy=598,PhotoR=337,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a10",Name="紫宝金绸",W=1000,H=1166,Cx=493,Cy=511,R=307,Ty=794,Tx=493,PhotoCx=493,PhotoCy=511,PhotoR=307,Wing=true,Rout=1.05,DiscR=1.37,Field="D",Lmax=631.2,Rs=1.25,Amp=58},
+new Tpl{File="a11",Name="紫粉皇冠",W=1000,H=1051,Cx=496,Cy=563,R=272,Ty=755,Tx=496,PhotoCx=496,PhotoCy=563,PhotoR=272,Wing=true,Rout=1.05,DiscR=1.37,Field="D",Lmax=615.2,Rs=1.37,Amp=68},
+new Tpl{File="a12",Name="黄框粉云",W=1000,H=1226,Cx=501,Cy=519,R=327,Ty=1031,Tx=501,PhotoCx=501,PhotoCy=519,PhotoR=327,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a13",Name="金冠红绸",W=1000,H=956,Cx=501,Cy=488,R=256,Ty=836,Tx=501,PhotoCx=501,PhotoCy=488,PhotoR=256,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a14",Name="粉糖果棒",W=1000,H=1182,Cx=496,Cy=496,R=327,Ty=1035,Tx=496,PhotoCx=496,PhotoCy=496,PhotoR=327,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a15",Name="金龙银环",W=1000,H=1519,Cx=505,Cy=719,R=319,Ty=1117,Tx=505,PhotoCx=505,PhotoCy=719,PhotoR=319,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="a16",Name="粉绒小鸡",W=1000,H=1153,Cx=502,Cy=511,R=336,Ty=966,Tx=502,PhotoCx=502,PhotoCy=511,PhotoR=336,Wing=false,Rout=1.02,DiscR=1.02},
+new Tpl{File="v19",Name="金翅连胜",W=1000,H=520,Cx=499,Cy=176,R=140,Ty=476,Tx=499,PhotoCx=499,PhotoCy=176,PhotoR=140,Wing=true,Rout=1.05,DiscR=1.06,Field="D",Lmax=453.2,Rs=1.1,Amp=29},
+new Tpl{File="v20",Name="银翅MVP",W=1000,H=512,Cx=501,Cy=189,R=144,Ty=467,Tx=501,PhotoCx=501,PhotoCy=189,PhotoR=144,Wing=true,Rout=1.05,DiscR=1.06,Field="D",Lmax=471.9,Rs=1.1,Amp=29},
+new Tpl{File="g01",Name="冰蓝古风",W=1000,H=1000,Cx=504,Cy=563,R=215,Ty=920,Tx=535,TextScale=0.79,PhotoCx=503,PhotoCy=554,PhotoR=272,Wing=true,Rout=1.05,DiscR=1.12,Field="B",Lmax=541.4,Amp=16},
+new Tpl{File="g02",Name="乳白古风",W=1000,H=1000,Cx=500,Cy=406,R=205,Ty=805,Tx=500,PhotoCx=504,PhotoCy=439,PhotoR=259,Wing=true,Rout=1.05,DiscR=1.1,Field="B",Lmax=604.3,Amp=20},
+new Tpl{File="g03",Name="粉金MVP",W=1000,H=1000,Cx=500,Cy=488,R=223,Ty=805,Tx=500,PhotoCx=501,PhotoCy=488,PhotoR=228,Wing=true,Rout=1.05,DiscR=1.01,Field="B",Lmax=540.6,Amp=16},
+new Tpl{File="h01",Name="青花瓷",W=1000,H=400,Cx=194,Cy=200,R=119,Ty=201,Tx=644,PhotoCx=194,PhotoCy=200,PhotoR=119,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=788.9,Amp=20},
+new Tpl{File="h02",Name="墨金古风",W=1000,H=400,Cx=194,Cy=200,R=119,Ty=201,Tx=644,PhotoCx=194,PhotoCy=200,PhotoR=119,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=789.1,Amp=23},
+new Tpl{File="h03",Name="粉金桃花",W=1000,H=400,Cx=194,Cy=200,R=119,Ty=201,Tx=644,PhotoCx=194,PhotoCy=200,PhotoR=119,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=788.9,Amp=23},
+new Tpl{File="b01",Name="星空月亮",W=1000,H=300,Cx=897,Cy=147,R=88,Ty=169,Tx=494,PhotoCx=897,PhotoCy=147,PhotoR=88,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=877.5,Amp=0},
+new Tpl{File="b02",Name="粉色丝带",W=1000,H=469,Cx=197,Cy=209,R=111,Ty=227,Tx=616,PhotoCx=197,PhotoCy=209,PhotoR=111,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=781.1,Amp=0},
+new Tpl{File="b03",Name="粉色爱心",W=1000,H=325,Cx=212,Cy=161,R=119,Ty=169,Tx=612,PhotoCx=212,PhotoCy=161,PhotoR=119,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=765.8,Amp=0},
+new Tpl{File="b04",Name="金色奢华",W=1000,H=400,Cx=194,Cy=200,R=119,Ty=201,Tx=644,PhotoCx=194,PhotoCy=200,PhotoR=119,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=801.5,Amp=0},
+new Tpl{File="b05",Name="蓝色海洋",W=1000,H=388,Cx=188,Cy=194,R=105,Ty=191,Tx=646,PhotoCx=188,PhotoCy=194,PhotoR=105,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=806.5,Amp=0},
+new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,Tx=619,PhotoCx=184,PhotoCy=194,PhotoR=105,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=797.7,Amp=0},
+};
+
+        // ── 模板图包完整性（哈希清单已内嵌） ──────────────────────
+        private static readonly Dictionary<string, string> PackHash = new Dictionary<string, string> {{"a01","3cfa4a43a85319e00cb4b0b809cea0879fd34cc1945e36e1bb64fd1ab485f4ba"},{"a02","eddce6695b6842e84b9c44bc8f0cf102df907f732031459a6a3c71c924a7191a"},{"a03","2ad5fb4e7eae1fec900542ac05b40d94818d4fcc032c55ab5af8552e603052dd"},{"a04","1f865c359bc4b63c253bf4ac256363b8f74e2b7748571578a25752efb6d93f41"},{"a05","f14e09ab123483ae2355993693e99d33992d2bf90018a5e6f6e42f5ef145ba22"},{"a06","2875e8aba4fcc570661b3b71258d15a1e79749d09bfdd76586017f7dfb660938"},{"a07","9801bfb76eeb84710815702bbe2712a86a3879fd95e3211a4e6b8f7da2bdaf7e"},{"a08","4ecdf8181e8507367fbffacae739b17188f0a7a8aef0b9dec69b61e852427417"},{"a09","4abcad723deb4b1d062e0ba1da791f0ec2ac415f1b37e1bb1f3e6f613a2fd545"},{"a10","652721c9a510af5a5452fb256a35b3e5d88ecbcd0418d6dbab97c34504d47fb7"},{"a11","24d3326fdab5e549d8ddecb5d3eeea4b46bc537e15dbaba82635ba86a06a03db"},{"a12","a094863d610f0802c7e3fc436259984fe426b0ebf4a033d35e95f40fc7fbe89f"},{"a13","d9af4a4f63d049afb6de7af407fb711d6d341c0efb7596432dca082b0f3a6ec9"},{"a14","e6b357c520cc6324897067fda3ad9ef402f4506f8c69f96ffa91310f0d1efc52"},{"a15","b405bf37109b17926d5e622d9dc3ba1189a009aa7716ad1b0a96ccc9557ef3ae"},{"a16","4f28aee4e53d0ac90b881e58b7b495c440d0e9e869c3c65a07cf0459d3a82e86"},{"v19","b550cad0a130a7d9b92ec3a4a54e56cfebb69dfe56f2a7aaff651852bd59ef63"},{"v20","460ecfa4a684b89904b6826568b3436fc7f2a9f4b0107943ab2bbbd6614e5e07"},{"g01","7fd437bd54d57d14e5dd6ce673174b1140a922a732cda0b385bc59c5784161b6"},{"g02","26029467ee84e416c79a97e99b180d4977431bd82a6a5dc8a90c9051bb9f4f01"},{"g03","9efe81bbf3994976d7b7d85e5ca7f2a710a37174b62b4eccde60e26df9b7cd25"},{"h01","626abd6750e451e6a9840d3c22f13ccc411094f03cea33afbf30cc330ad018cc"},{"h02","5a1fcde795eeb20353e8ecbc13eeff55d9759433f0b4ad3afbfa6e4a35acb3eb"},{"h03","0ec10f4b833e2be37bcbfc66d7b421a067393ad3c5542c0e5aeb5c75ff80db6d"},{"b01","c49fc8927428dfab2760f6d072b24b71ba35e214b57fb79d32abe6b08bdd76bb"},{"b02","77ff06e277bf257add75f1f7a822c198226c6492080476d1cf744d719d9fd468"},{"b03","ad546b0cf1213247668539dc7bca84ce22bc053f0a300fcbdb178fa993d37a07"},{"b04","d46aec20b89e98876edaa2e833b239f75967f698f2ddfa502695f10156b574b9"},{"b05","49c4ec841c089e3dbd460d523aa8ab20b41f23423d8163ed0dd867d8ba51ab51"},{"b06","f08a48a140bd3076e0573a694f2833eac77646112057c39a33cc0a1ada75a52b"},{"thumbs","5c0bac68191c56c308719265c9e844d4ad6b93118bb7693ae6626d6d901c9b13"}};
+
+        /// <summary>
+        /// Only the banner templates, which are those with Field "H", have an entry here. Each
+        /// tuple is read as (a, b, w, h) exactly as named. h01 to h03 share the same rectangle.
+        /// </summary>
+        private static readonly Dictionary<string, (double a, double b, double w, double h)> BandRect = new Dictionary<string, (double, double, double, double)> {
+            ["h01"]=(314,108,982,292), ["h02"]=(314,108,982,292), ["h03"]=(314,108,982,292),
+            ["b01"]=(161,55,990,238), ["b02"]=(290,134,977,309), ["b03"]=(300,90,950,245),
+            ["b04"]=(311,107,985,292), ["b05"]=(282,106,996,284), ["b06"]=(267,78,979,309)
+        };
+
+        /// <summary>
+        /// Each array holds 13 numbers per banner template, keyed like BandRect. h01 to h03 use
+        /// identical arrays, while the b templates vary them individually.
+        /// </summary>
+        private static readonly Dictionary<string, double[]> TextAnim = new Dictionary<string, double[]> {
+            ["h01"]=new double[]{0.2,0.15,0.28,1,2,0,0,3.5,3.95,1.9,2.6,150,0}, ["h02"]=new double[]{0.2,0.15,0.28,1,2,0,0,3.5,3.95,1.9,2.6,150,0}, ["h03"]=new double[]{0.2,0.15,0.28,1,2,0,0,3.5,3.95,1.9,2.6,150,0},
+            ["b01"]=new double[]{0.3,0.16,0.28,0.85,0,0,0,3.5,3.95,2.8,3.5,42,0},      // 星空月亮
+            ["b02"]=new double[]{0.25,0.16,0.18,0.55,1,0,0,3.3,3.7,1.5,2.2,165,2},      // 粉色丝带
+            ["b03"]=new double[]{0.15,0.15,0.12,0.7,0,0,0,3.55,3.95,1.9,2.7,110,0},      // 粉色爱心
+            ["b04"]=new double[]{0.2,0.15,0.28,0.6,2,0.18,1,3.5,3.95,1.9,2.6,150,0},     // 金色奢华
+            ["b05"]=new double[]{0.25,0.14,0.22,0.55,2,0,0,3.5,3.95,1.9,2.7,150,1},      // 蓝色海洋
+            ["b06"]=new double[]{0.25,0.14,0.28,1,0,0.18,2,3.45,3.95,2.2,2.9,150,1}      // 紫色梦幻
+        };
+        /// <summary>
+        /// Both arrays and Text start as empty values rather than null, so a fresh instance can be
+        /// read without null checks.
+        /// </summary>
+        public sealed class TextAnimLayoutInfo
+        {
+            public float[] SlotCx = Array.Empty<float>();
+            public double[] Prm = Array.Empty<double>();
+            public float Fs, Tx, Ty, Total;
+            public string Text = "";
+        }
+        /// <summary>
+        /// Carries one frame's drawing inputs as a single object: the template, its index, the
+        /// frame and scaled photo bitmaps, and the caption's colour, size, font index, offsets and
+        /// vertical shift. ChunkRenderer passes it to ParallelRenderChunk.
+        /// </summary>
+        public sealed class DrawSnap
+        {
+            public Tpl T;
+            public int Index;
+            public Bitmap Frame;
+            public Bitmap PhotoScaled;
+            public Color TextColor;
+            public float TextSize, Ox, Oy;
+            public int FontIdx;
+            public string Text = "";
+            public float TextDy;
+        }
+
+        // 并行度 = Max(1, Min(4, cores/2))
+        private static readonly ParallelOptions WarpPO = new ParallelOptions{MaxDegreeOfParallelism = Math.Max(1, Math.Min(4, Environment.ProcessorCount / 2))};
+        // ── 字体 ─────
+        public static readonly string[] FontNames = { "默认", "书法", "可爱", "粗黑", "优雅" };
+        // 下标：0 默认, 1 MaShanZheng, 2 ZCOOLKuaiLe, 3 SmileySans, 4 ZCOOLXiaoWei
+        private static readonly string[] FontFiles = { "", "MaShanZheng-Regular.ttf", "ZCOOLKuaiLe-Regular.ttf",
+            "SmileySans-Oblique.ttf", "ZCOOLXiaoWei-Regular.ttf" };
+
+        /// <summary>
+        /// Fixed RGB colours for the dark background, card surface, accent pink and lighter pink
+        /// text.
+        /// </summary>
+        private static readonly Color Bg = Color.FromArgb(23, 19, 31);
+        private static readonly Color Card = Color.FromArgb(32, 27, 46);
+        private static readonly Color Pink = Color.FromArgb(255, 126, 182);
+        private static readonly Color PinkText = Color.FromArgb(255, 185, 210);
+
+        /// <summary>
+        /// Only g02 and g03 have entries. Each entry is a list of (x, y, r) triples, so g02 has two
+        /// and g03 has one.
+        /// </summary>
+        private static readonly Dictionary<string, (double x, double y, double r)[]> Tassels = new Dictionary<string, (double x, double y, double r)[]> {
+            ["g02"]=new[]{(175.0,280.0,475.0),(540.0,600.0,500.0)}, ["g03"]=new[]{(275.0,525.0,550.0)}
+        };
+        /// <summary>
+        /// Same role as WarpPO but pinned to a single worker, for callers that must not fan out.
+        /// WarpPO itself uses half the cores, capped at 4 and at least 1: 8 cores give 4, 2 cores
+        /// give 1, and 1 core gives Max(1, 0) = 1.
+        /// </summary>
+        private static readonly ParallelOptions WarpPO1 = new ParallelOptions{MaxDegreeOfParallelism = 1};
+
+        /// <summary>
+        /// All fields must be filled in before Run is called. The job owns srcCopy and always
+        /// disposes it when Run ends, whether the run succeeds, is cancelled or fails.
+        /// </summary>
+        private sealed class BakeJob
+        {
+            public Engine engine;
+            public Tpl t;
+            public Bitmap srcCopy;
+            public CancellationToken token;
+            public int gen;
+            public int idx;
+            public int bakeN;
+            public string bakeKey;
+            /// <summary>
+            /// Bakes in two passes: first 18 coarse phases, then bakeN full phases. Each pass is
+            /// posted separately, so the preview can animate from the coarse set while the full set
+            /// is still baking.
+            /// </summary>
+            internal void Run()
+            {
+                // Declared outside the try block so that both catch handlers can retire any frames
+                // already made when the bake is cancelled or fails.
+                var frames = new List<Bitmap>();
+                try
+                {
+                    double bakeScale = engine.BakeScaleFor(t);
+                    // For example, if BakeScaleFor returned 0.5 for a01 (1000 by 892), the bake
+                    // bitmap would be 500 by 446.
+                    int bw = (int)Math.Round(t.W * bakeScale);
+                    int bh = (int)Math.Round(t.H * bakeScale);
+                    using (Bitmap half = new Bitmap(bw, bh, PixelFormat.Format32bppArgb))
+                    {
+                        using (Graphics hg = Graphics.FromImage(half))
+                        {
+                            hg.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                            // Resizes the source once, so every phase warps the smaller bitmap
+                            // instead of rescaling it for each frame.
+                            hg.DrawImage(srcCopy, 0, 0, bw, bh);
+                        }
+                        // Produces one phase. If Field is not the empty string, the frame comes
+                        // from WarpFrame; otherwise it is a plain copy of half. Each call returns
+                        // a new bitmap that the caller owns.
+                        Bitmap Quant(double ph)
+                        {
+                            Bitmap bf;
+                            if (t.Field != "")
+                                bf = engine.WarpFrame(half, t, ph, bakeScale, null);
+                            else
+                                bf = new Bitmap(half);
+                            using (Graphics g = Graphics.FromImage(bf))
+                            {
+                                // DrawEffects works in template coordinates, so the scale maps
+                                // them onto the reduced bitmap. At scale 0.5, a point at x = 500
+                                // lands at 250.
+                                g.ScaleTransform((float)bakeScale, (float)bakeScale);
+                                g.SmoothingMode = SmoothingMode.AntiAlias;
+                                engine.DrawEffects(g, t, ph);
+                            }
+                            return bf;
+                        }
+                        var quant = new List<Bitmap>();
+                        for (int i = 0; i < 18; i++)
+                        {
+                            token.ThrowIfCancellationRequested();
+                            // The 18 phases are 2π/18 apart (20 degrees), starting at −0.9
+                            // radians, and each is passed through NormPhase.
+                            quant.Add(Quant(NormPhase(2.0 * Math.PI * i / 18.0 - 0.9)));
+                        }
+                        // 量化预热缓存
+                        if (!engine.PostToUi(() =>
+                        {
+                            // A newer bake, or a cancelled one, makes this result stale. The list
+                            // is then retired rather than installed, so it never replaces the
+                            // newer frames.
+                            if (gen != engine.bakeGen || token.IsCancellationRequested)
+                            {
+                                engine.RetireBitmaps(quant);
+                                return;
+                            }
+                            // The old quantised frames are retired before the new list replaces
+                            // the field, so their bitmaps are not left unreleased.
+                            engine.RetireBitmaps(engine.quantumFrames);
+                            engine.quantumFrames = quant;
+                            engine.quantumTpl = idx;
+                            engine.InvalidatePreview?.Invoke();
+                        }))
+                        {
+                            engine.RetireBitmaps(quant);
+                        }
+                        // 主预览动画帧烘焙
+                        for (int i = 0; i < bakeN; i++)
+                        {
+                            token.ThrowIfCancellationRequested();
+                            // With bakeN = 36, the step is 10 degrees and uses the same −0.9
+                            // radian offset as the coarse pass, so the two sets line up on the
+                            // same phase grid.
+                            double ph = NormPhase(2.0 * Math.PI * i / bakeN - 0.9);
+                            frames.Add(Quant(ph));
+                        }
+
+                        if (!engine.PostToUi(() =>
+                        {
+                            if (gen != engine.bakeGen || token.IsCancellationRequested)
+                            {
+                                engine.RetireBitmaps(frames);
+                                return;
+                            }
+                            engine.RetireBitmaps(engine.bakedFrames);
+                            engine.bakedFrames = frames;
+                            engine.bakedTpl = idx;
+                            // baking is cleared only when a full set is installed, not when the
+                            // coarse set arrives.
+                            engine.baking = false;
+                            engine.bakedScale = bakeScale;
+                            engine.bakedKey = bakeKey;
+                            engine.InvalidatePreview?.Invoke();
+                            // The bake settings may have changed while this job ran. If the key
+                            // used for this bake no longer matches, a fresh bake for the same
+                            // template starts at once.
+                            if (engine.BakeKeyFor(t) != engine.bakedKey)
+                                engine.StartBake(idx);
+                            // Neighbour prefetching starts only after this template's frames are
+                            // in place.
+                            engine.PrefetchNeighbors(idx);
+                        }))
+                        {
+                            engine.RetireBitmaps(frames);
+                        }
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    // Cancellation is raised only inside the two bake loops, before the second
+                    // hand-off, so frames still belongs to this job here.
+                    engine.RetireBitmaps(frames);
+                }
+                catch (Exception ex)
+                {
+                    engine.RetireBitmaps(frames);
+                    engine.LogErr("Bake " + t.File, ex);
+                    // Without this reset a failed bake would leave the baking flag set and block
+                    // the next bake.
+                    engine.baking = false; // 出错时复位烘焙标志
+                }
+                finally { srcCopy.Dispose(); }
+            }
+        }
+
+        /// <summary>
+        /// Reloads a template after a delay if nothing newer has happened in the meantime.
+        /// </summary>
+        private sealed class PreviewRetry
+        {
+            public int delay;
+            public Engine engine;
+            public int token;
+            public int desired;
+            internal async Task Run()
+            {
+                // Waits off the UI thread, then runs Retry on the UI thread through PostToUi.
+                await Task.Delay(delay);
+                engine.PostToUi(Retry);
+            }
+            internal void Retry()
+            {
+                // previewRetryToken changes whenever a newer retry is scheduled, so an older retry
+                // stops here. The retry also stops once the UI is disposed or the editor is
+                // hidden.
+                if (token != engine.previewRetryToken || engine.uiDisposed || !engine.editorVisible)
+                    return;
+                // Nothing to do if the wanted template is already loaded with a frame bitmap.
+                if (engine.frameBmp != null && engine.loadedTpl == desired)
+                    return;
+                engine.LoadTemplateCore(desired);
+            }
+        }
+
+        private sealed class PngFrameWriter
+        {
+            public Engine engine;
+            public string tmp;
+            /// <summary>
+            /// Holds 0 until frame 0 is saved, then 1 if its corners are transparent and −1 if they
+            /// are not. Later frames do not change it.
+            /// </summary>
+            public int cornerOk;
+            internal void SaveFrame(int i, Bitmap bmp)
+            {
+                if (i == 0)
+                    cornerOk = engine.CornersTransparent(bmp) ? 1 : -1;
+                // Frame numbers are zero-padded to three digits, so frame 7 is saved as f007.png
+                // and frame 12 as f012.png.
+                bmp.Save(Path.Combine(tmp, string.Format("f{0:000}.png", i)), ImageFormat.Png);
+            }
+        }
+
+        private sealed class ChunkRenderer
+        {
+            public Engine engine;
+            public DrawSnap snap;
+            public bool withPhoto;
+            public int ow;
+            public int oh;
+            public string tmp;
+            public Action<int> onFrame;
+            /// <summary>
+            /// Returns one BGRA buffer per frame, indexed from the chunk start. With start = 12,
+            /// frame 15 goes into bufs[3].
+            /// </summary>
+            internal byte[][] RenderChunk(int start, int count)
+            {
+                byte[][] bufs = new byte[count][];
+                // Stays 0 for any chunk that does not contain frame 0, so the corner check below
+                // can fail only for the first chunk.
+                int corner = 0;
+                engine.ParallelRenderChunk(snap, withPhoto, start, count, ow, oh, (int i, Bitmap bmp) =>
+                {
+                    if (i == 0)
+                        corner = engine.CornersTransparent(bmp) ? 1 : -1;
+                    bufs[i - start] = BitmapToBgra(bmp);
+                    // Frame 99 is also written as a PNG in the temp folder. A failed save is
+                    // ignored, so the chunk's buffers are still returned.
+                    if (i == 99)
+                    {
+                        try
+                        {
+                            bmp.Save(Path.Combine(tmp, "f099.png"), ImageFormat.Png);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }, onFrame);
+                // The check runs after the whole chunk has rendered. A first frame with opaque
+                // corners then aborts the export through this exception.
+                if (start == 0 && corner < 0)
+                    throw new InvalidOperationException("corner-transparent-check");
+                return bufs;
+            }
+        }
+
+        /// <summary>
+        /// Holds the next start frame and renders one chunk from there.
+        /// </summary>
+        private sealed class ChunkJob
+        {
+            public int next;
+            public ChunkRenderer renderer;
+            internal byte[][] Render()
+            {
+                // The chunk size is 12, cut short at the 132-frame total: next = 120 renders
+                // frames 120 to 131, and next = 126 would render only 6. Starting from 0 in steps
+                // of 12 gives exactly 11 full chunks.
+                return renderer.RenderChunk(next, Math.Min(12, 132 - next));
+            }
+        }
+
+        private sealed partial class ExportContext
+        {
+            /// <summary>
+            /// Shared state for one export run: the engine, whether the photo is included, the
+            /// output path and the temp folder that frames are written to, plus ff and the two
+            /// callbacks.
+            /// </summary>
+            public Engine engine;
+            public bool withPhoto;
+            public string ff;
+            public string outPath;
+            public string tmp;
+            public Action firstCallback;
+            public Action secondCallback;
+        }
+    }
+}
