@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -25,6 +26,26 @@ namespace FendeTia
 {
     partial class Engine
     {
+        /// <summary>
+        /// Hands an action to the window's thread through PostToUiFunc. Returns false without
+        /// running it when there is no window, the window is disposed, or its handle does not
+        /// exist within 5 s.
+        /// </summary>
+        public bool PostToUi(Action a)
+        {
+            var post = PostToUiFunc;
+            if (post == null || uiDisposed) return false;
+            var sw = Stopwatch.StartNew();
+            while (!uiHandleCreated && !uiDisposed && sw.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+            if (!uiHandleCreated || uiDisposed) return false;
+            try { return post(a); } catch { return false; }
+        }
+        /// <summary>
+        /// Queues bitmaps that leave use for FlushRetired instead of disposing them in place,
+        /// since a paint may still be drawing them. Null is ignored.
+        /// </summary>
+        void RetireBitmaps(Bitmap b) { if (b != null) lock (retiredBmps) retiredBmps.Add(b); }
+        void RetireBitmaps(List<Bitmap> list) { if (list != null) lock (retiredBmps) retiredBmps.AddRange(list); }
         /// <summary>
         /// Disposes retired bitmaps in one batch on a lowest-priority background thread. While
         /// exporting it does nothing and leaves the list for a later call.
@@ -43,9 +64,9 @@ namespace FendeTia
             th.Start();
         }
         /// <summary>
-        /// Cancels any running bake and bumps bakeGen, then renders preview frames for template idx
-        /// on a below-normal background thread. The thread works from its own copy of frameBmp, so
-        /// later template switches can retire frameBmp without affecting it.
+        /// Cancels any running bake and bumps bakeGen, then runs a BakeJob for template idx on a
+        /// below-normal background thread. The job works from its own copy of frameBmp, so later
+        /// template switches can retire frameBmp without affecting it.
         /// </summary>
         void StartBake(int idx)
         {
@@ -57,98 +78,18 @@ namespace FendeTia
             try { if (fpsLbl != null && bakedFrames == null) fpsLbl.Text = "预览烘焙中…"; } catch { }
             Bitmap srcCopy;
             // If copying frameBmp fails (for example when no frame is loaded), baking is cleared
-            // at once and no thread starts. Otherwise the bake thread owns srcCopy and disposes it
-            // in its finally block.
+            // at once and no thread starts. Otherwise the BakeJob owns srcCopy and disposes it in
+            // its finally block.
             try { srcCopy = new Bitmap(frameBmp); }
             catch { baking = false; return; }
             int bakeN = bakeFrames;
             string bakeKey = BakeKeyFor(t);
             // The new source is stored both in the field, so the next StartBake can cancel it, and
-            // in a local whose token the closures below check.
+            // in a local whose token the BakeJob checks.
             var bakeCtsLocal = bakeCts = new CancellationTokenSource();
             var token = bakeCtsLocal.Token;
-            new Thread(() =>
-            {
-                vHit = -1;
-                vProbePath = "";
-                vExported = 0; vSaved = 0; vExpErr = "";
-                try
-                {
-                    int bpW = t.PW, bpH = t.PH;
-                    // totalP is the phase span covered by bakeN frames at FPS, at 2π per 2.2 s.
-                    // For example, bakeN 60 at FPS 30 lasts 2 s, giving totalP ≈ 2·2π/2.2 ≈ 5.71
-                    // rad.
-                    double totalP = bakeN / FPS * 3.141592653589793 * 2.0 / 2.2;
-                    if (token.IsCancellationRequested) return;
-                    BakeBake(srcCopy, bakeKey, t, token, bakeCts);
-                    // The quick preview has at most 0.7 s worth of frames, and never more than
-                    // bakeN. At FPS 30 that is ceil(21) = 21 frames.
-                    int qN = (int)Math.Min(bakeN, Math.Ceiling(0.7 * FPS));
-                    try
-                    {
-                        var qf = new List<Bitmap>(qN);
-                        for (int i = 0; i < qN; i++)
-                        {
-                            // On cancellation, every quick frame built so far is disposed, because
-                            // nothing else holds them.
-                            if (token.IsCancellationRequested) { foreach (var b in qf) b.Dispose(); return; }
-                            // Frame i uses the same phase as the full bake, offset by -0.9 to
-                            // match the wall-clock phase used in DrawInto and PreviewPoseBitmap.
-                            double a = (double)i / bakeN * totalP - 0.9;
-                            var fr = FrameAt(0, a);
-                            Bitmap b2;
-                            // If warping throws, the source frame is disposed before the exception
-                            // is rethrown to the catch below, which abandons the quick preview.
-                            try { b2 = WarpedFor(t, a, fr); }
-                            catch { try { fr.Dispose(); } catch { } throw; }
-                            try { fr.Dispose(); } catch { }
-                            qf.Add(b2);
-                        }
-                        if (token.IsCancellationRequested) { foreach (var b in qf) b.Dispose(); return; }
-                        // Publishing happens on the UI thread. The frames are dropped if the bake
-                        // was cancelled, the UI is gone, or the user has since moved to another
-                        // template.
-                        PostToUi(() =>
-                        {
-                            if (token.IsCancellationRequested || uiDisposed) return;
-                            // 发布时刻的 idx 必须仍对得上：期间用户切走的话就丢弃
-                            if (idx != tpl) { foreach (var b in qf) b.Dispose(); return; }
-                            if (!StillCurrent(t)) return;
-                            // These fields are what DrawInto and PreviewPoseBitmap read as the
-                            // quick-frame fallback whenever quantumTpl equals tpl.
-                            quantumTpl = idx; quantumRate = FPS; quantumFrames = qf;
-                            V.IsLooping = true;
-                            PlayFrames(qf, FPS, FPS * qN / bakeN);
-                        });
-                    }
-                    catch { }
-                    BakeBake(srcCopy, bakeKey, t, token, bakeCts);
-                    if (token.IsCancellationRequested) return;
-                    double animSec = (double)bakeN / FPS;
-                    string br = animSec.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-                    // Builds a report such as "1600×1200·60帧·30fps·2s·" plus the codec. br uses
-                    // the invariant culture, so 2.5 s is always written as "2.5".
-                    string reportStr = bpW + "×" + bpH + "·" + bakeN + "帧·" + FPS + "fps·" + br + "s·" + bakeCodec;
-                    long reportBytes = bakeBytes;
-                    PostToUi(() =>
-                    {
-                        if (token.IsCancellationRequested || uiDisposed) return;
-                        if (idx != tpl) return;
-                        varReport = reportStr;
-                        varBytes = reportBytes;
-                        // The 12-frame loop starts only when the slim engine is active, the
-                        // template qualifies, and the full bake for this same idx has finished.
-                        if (IsSlimEngine && IsMax12Slim(t) && loop12Bmp != null && bakedTpl == idx && bakedFrames != null)
-                        {
-                            baking2 = 12;
-                            StartLoop12(t, srcCopy);
-                        }
-                    });
-                }
-                catch {  }
-                finally { try { srcCopy.Dispose(); } catch { } baking = false; }
-            })
-            { IsBackground = true, Priority = ThreadPriority.BelowNormal }.Start();
+            var job = new BakeJob { engine = this, t = t, srcCopy = srcCopy, token = token, gen = snapGen, idx = idx, bakeN = bakeN, bakeKey = bakeKey };
+            new Thread(job.Run) { IsBackground = true, Priority = ThreadPriority.BelowNormal }.Start();
         }
 
         /// <summary>
@@ -238,6 +179,21 @@ namespace FendeTia
 
 
         // ---------- 缩略图：启动即后台逐个生成，完成后贴图 ----------
+        /// <summary>
+        /// The image fitted into w×h on a transparent ground, aspect kept and centred.
+        /// </summary>
+        static Bitmap ThumbOf(Bitmap bmp, int w, int h)
+        {
+            var r = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+            float f = Math.Min((float)w / bmp.Width, (float)h / bmp.Height);
+            float dw = bmp.Width * f, dh = bmp.Height * f;
+            using (var g = Graphics.FromImage(r))
+            {
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.DrawImage(bmp, (w - dw) / 2, (h - dh) / 2, dw, dh);
+            }
+            return r;
+        }
         string ThumbCacheDir
         {
             get
@@ -507,7 +463,7 @@ namespace FendeTia
                 // Checked once on the worker and again on the UI thread, because a new
                 // LoadTemplate or another load may start in between.
                 if (uiDisposed || pendingTpl >= 0 || tok != previewRetryToken) return;
-                Post(() =>
+                PostToUi(() =>
                 {
                     if (uiDisposed || pendingTpl >= 0 || tok != previewRetryToken) return;
                     LoadTemplateCore(desired);

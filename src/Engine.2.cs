@@ -67,6 +67,19 @@ new Tpl{File="b05",Name="蓝色海洋",W=1000,H=388,Cx=188,Cy=194,R=105,Ty=191,T
 new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,Tx=619,PhotoCx=184,PhotoCy=194,PhotoR=105,Wing=false,Rout=1.02,DiscR=1.02,Field="H",Lmax=797.7,Amp=0},
 };
 
+        /// <summary>Sidebar group: 0 the round a, v and g templates, 1 the h banners, 2 the b banners.</summary>
+        static int GroupOf(Tpl t) => t.File[0] == 'h' ? 1 : t.File[0] == 'b' ? 2 : 0;
+        /// <summary>The wide banner templates, whose field is "H".</summary>
+        static bool IsHoriz(Tpl t) => t.Field == "H";
+        /// <summary>Wing templates whose wings reach past 3·R (v19 and v20).</summary>
+        static bool IsBigWing(Tpl t) => t.Wing && t.Lmax > 3 * t.R;
+        /// <summary>Any phase into [0, 2π).</summary>
+        static double NormPhase(double p)
+        {
+            p %= 2 * Math.PI;
+            return p < 0 ? p + 2 * Math.PI : p;
+        }
+
         // ── 模板图包完整性（哈希清单已内嵌） ──────────────────────
         private static readonly Dictionary<string, string> PackHash = new Dictionary<string, string> {{"a01","3cfa4a43a85319e00cb4b0b809cea0879fd34cc1945e36e1bb64fd1ab485f4ba"},{"a02","eddce6695b6842e84b9c44bc8f0cf102df907f732031459a6a3c71c924a7191a"},{"a03","2ad5fb4e7eae1fec900542ac05b40d94818d4fcc032c55ab5af8552e603052dd"},{"a04","1f865c359bc4b63c253bf4ac256363b8f74e2b7748571578a25752efb6d93f41"},{"a05","f14e09ab123483ae2355993693e99d33992d2bf90018a5e6f6e42f5ef145ba22"},{"a06","2875e8aba4fcc570661b3b71258d15a1e79749d09bfdd76586017f7dfb660938"},{"a07","9801bfb76eeb84710815702bbe2712a86a3879fd95e3211a4e6b8f7da2bdaf7e"},{"a08","4ecdf8181e8507367fbffacae739b17188f0a7a8aef0b9dec69b61e852427417"},{"a09","4abcad723deb4b1d062e0ba1da791f0ec2ac415f1b37e1bb1f3e6f613a2fd545"},{"a10","652721c9a510af5a5452fb256a35b3e5d88ecbcd0418d6dbab97c34504d47fb7"},{"a11","24d3326fdab5e549d8ddecb5d3eeea4b46bc537e15dbaba82635ba86a06a03db"},{"a12","a094863d610f0802c7e3fc436259984fe426b0ebf4a033d35e95f40fc7fbe89f"},{"a13","d9af4a4f63d049afb6de7af407fb711d6d341c0efb7596432dca082b0f3a6ec9"},{"a14","e6b357c520cc6324897067fda3ad9ef402f4506f8c69f96ffa91310f0d1efc52"},{"a15","b405bf37109b17926d5e622d9dc3ba1189a009aa7716ad1b0a96ccc9557ef3ae"},{"a16","4f28aee4e53d0ac90b881e58b7b495c440d0e9e869c3c65a07cf0459d3a82e86"},{"v19","b550cad0a130a7d9b92ec3a4a54e56cfebb69dfe56f2a7aaff651852bd59ef63"},{"v20","460ecfa4a684b89904b6826568b3436fc7f2a9f4b0107943ab2bbbd6614e5e07"},{"g01","7fd437bd54d57d14e5dd6ce673174b1140a922a732cda0b385bc59c5784161b6"},{"g02","26029467ee84e416c79a97e99b180d4977431bd82a6a5dc8a90c9051bb9f4f01"},{"g03","9efe81bbf3994976d7b7d85e5ca7f2a710a37174b62b4eccde60e26df9b7cd25"},{"h01","626abd6750e451e6a9840d3c22f13ccc411094f03cea33afbf30cc330ad018cc"},{"h02","5a1fcde795eeb20353e8ecbc13eeff55d9759433f0b4ad3afbfa6e4a35acb3eb"},{"h03","0ec10f4b833e2be37bcbfc66d7b421a067393ad3c5542c0e5aeb5c75ff80db6d"},{"b01","c49fc8927428dfab2760f6d072b24b71ba35e214b57fb79d32abe6b08bdd76bb"},{"b02","77ff06e277bf257add75f1f7a822c198226c6492080476d1cf744d719d9fd468"},{"b03","ad546b0cf1213247668539dc7bca84ce22bc053f0a300fcbdb178fa993d37a07"},{"b04","d46aec20b89e98876edaa2e833b239f75967f698f2ddfa502695f10156b574b9"},{"b05","49c4ec841c089e3dbd460d523aa8ab20b41f23423d8163ed0dd867d8ba51ab51"},{"b06","f08a48a140bd3076e0573a694f2833eac77646112057c39a33cc0a1ada75a52b"},{"thumbs","5c0bac68191c56c308719265c9e844d4ad6b93118bb7693ae6626d6d901c9b13"}};
 

@@ -91,6 +91,7 @@ internal partial class Engine
     // ── 全局预览 FPS：每 60 帧算一次，值变才写 UI ────
     public void FpsTick()
     {
+        FlushRetired();                              // 一帧已显示完：此刻没有绘制还在用退役位图
         if (!fpsSw.IsRunning) { fpsSw.Start(); return; }
         fpsCount++;
         if (fpsCount % 60 == 1) fpsWinStart = Stopwatch.GetTimestamp();
@@ -162,6 +163,28 @@ internal partial class Engine
 
     public static string CfgGet(Dictionary<string, string> d, string k, string def) =>
         d.TryGetValue(k, out var v) ? v : def;
+
+    /// <summary>Reads config.json into cfg; a missing or broken file gives an empty cfg.</summary>
+    internal void LoadCfg()
+    {
+        try { cfg = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(CfgPath)) ?? new(); }
+        catch { cfg = new(); }
+    }
+
+    /// <summary>Writes cfg to config.json as one flat JSON object of strings.</summary>
+    private void SaveCfg()
+    {
+        Directory.CreateDirectory(cfgDir);
+        File.WriteAllText(CfgPath, "{" + string.Join(",", cfg.Select(kv =>
+            Newtonsoft.Json.JsonConvert.ToString(kv.Key) + ":" + Newtonsoft.Json.JsonConvert.ToString(kv.Value))) + "}");
+    }
+
+    /// <summary>The status line for the licence's end: cfg "expires" in unix seconds, 0 for none.</summary>
+    private string ExpiryText()
+    {
+        var expires = long.TryParse(CfgGet(cfg, "expires", "0"), out var v) ? v : 0L;
+        return expires == 0 ? "授权有效：永久" : "授权有效至 " + DateTimeOffset.FromUnixTimeSeconds(expires).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
+    }
 
     private string fieldFile = "";
     private int fieldHarm = 3;

@@ -5,7 +5,7 @@
  * ExportVideoWebM runs on a background thread. It first tries ExportWebMPipe, which renders frames
  * in parallel chunks and streams raw BGRA bytes into ffmpeg's stdin. If that fails, it renders a
  * PNG sequence with RenderFramesToDir and encodes it with RunFfmpeg. The exporting and
- * exportCancel flags, lastExportError and the UI callbacks through Ui tie the steps together.
+ * exportCancel flags, lastExportError and the UI callbacks through PostToUi tie the steps together.
  */
 using System;
 using System.Collections.Concurrent;
@@ -546,7 +546,7 @@ internal partial class Engine
 
     /// <summary>
     /// Exceptions from the status control are ignored, so background threads should reach it
-    /// through Ui.
+    /// through PostToUi.
     /// </summary>
     public void SetStatus(string s) { try { status.Text = s; } catch { } }
 
@@ -653,22 +653,22 @@ internal partial class Engine
                 int pipeRaw;
                 try
                 {
-                    pipeRaw = ExportWebMPipe(withPhoto, ff, outPath, tmp, i => Ui(() => SetStatus("正在生成透明视频WebM… " + i + "/132 帧")));
+                    pipeRaw = ExportWebMPipe(withPhoto, ff, outPath, tmp, i => PostToUi(() => SetStatus("正在生成透明视频WebM… " + i + "/132 帧")));
                 }
                 catch (Exception e) { pipeRaw = 0; LogErr("ExportWebMPipe", e); lastExportError = DescribeError(e); }
-                if (exportCancel) { Ui(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
                 // 1 and -2 are final outcomes. Any other result falls back to the PNG sequence.
                 if (pipeRaw == 1 || pipeRaw == -2) pngOk = pipeRaw;
                 else
                 {
                     // 降级：PNG 序列 → ffmpeg 编码
-                    Ui(() => SetStatus("正在生成透明帧序列…"));
+                    PostToUi(() => SetStatus("正在生成透明帧序列…"));
                     // A false result that is not a cancel is reported as a failed corner check.
-                    if (!RenderFramesToDir(withPhoto, tmp, i => Ui(() => SetStatus("正在生成透明帧序列… " + i + "/132 帧"))))
+                    if (!RenderFramesToDir(withPhoto, tmp, i => PostToUi(() => SetStatus("正在生成透明帧序列… " + i + "/132 帧"))))
                     {
-                        if (exportCancel) { Ui(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
-                        Ui(() => ShowMsg("导出失败：四角未确认透明（照片放大时可能遮住源透明边）。已放弃导出以免输出灰底。请用点击视角或退出后再试。", "dh头像框", MessageBoxButton.OK));
-                        Ui(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明校验失败，已放弃（输出灰底留 PNG 序列）"); });
+                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                        PostToUi(() => ShowMsg("导出失败：四角未确认透明（照片放大时可能遮住源透明边）。已放弃导出以免输出灰底。请用点击视角或退出后再试。", "dh头像框", MessageBoxButton.OK));
+                        PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明校验失败，已放弃（输出灰底留 PNG 序列）"); });
                         return;
                     }
 
@@ -679,9 +679,9 @@ internal partial class Engine
                                   + $"-cpu-used {Vp9CpuUsed} -threads {Vp9Threads} -cues_to_front 1 -an \"{outPath}\"";
                     if (!RunFfmpeg(ff, args, "ffmpeg-webm.log"))
                     {
-                        if (exportCancel) { Ui(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
-                        Ui(() => ShowMsg("导出失败：视频编码出错，详见日志：\n%LOCALAPPDATA%\\fendetia\\logs\\ffmpeg-webm.log", "dh头像框", MessageBoxButton.OK));
-                        Ui(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明视频生成失败（日志：logs\\ffmpeg-webm.log）"); });
+                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                        PostToUi(() => ShowMsg("导出失败：视频编码出错，详见日志：\n%LOCALAPPDATA%\\fendetia\\logs\\ffmpeg-webm.log", "dh头像框", MessageBoxButton.OK));
+                        PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明视频生成失败（日志：logs\\ffmpeg-webm.log）"); });
                         return;
                     }
                     pngOk = 1;
@@ -695,7 +695,7 @@ internal partial class Engine
             // Every outcome that reaches this point resets the flags and button in one UI
             // callback, and the temp folder is removed in finally. pngOk is -1 only if no outcome
             // was set.
-            Ui(() =>
+            PostToUi(() =>
             {
                 try
                 {
@@ -730,7 +730,7 @@ internal partial class Engine
     }
 
     // 单张 PNG 导出：静态画面（phase=-1），绘制期间暂停动画
-    void Export(bool withPhoto)
+    public void Export(bool withPhoto)
     {
         // Runs synchronously on the UI thread at full template height, with no even rounding.
         var t = Tpls[tpl];

@@ -1,0 +1,6 @@
+namespace FendeTia;
+
+internal partial class Engine
+{
+    public void CheckUpdate(bool manual) => throw new System.NotImplementedException("[update]");
+}
