@@ -275,7 +275,7 @@ namespace FendeTia
         /// thumbsLoading is set on the calling thread before the task starts. Every exit path
         /// clears it again, either inside a posted callback or directly when the post is refused.
         /// </summary>
-        void LoadThumbsAsync()
+        internal void LoadThumbsAsync()
         {
             if (thumbsLoading) return;
             thumbsLoading = true;

@@ -30,7 +30,7 @@ internal partial class Engine
     private Dictionary<int, Bitmap> frameCache = new();
     private int exportFrame = -1;
     public Bitmap? frameBmp, photo;
-    private int previewLoadAttempts;
+    internal int previewLoadAttempts;
     private int previewRetryToken;
     private bool exportMode;
     public bool verified;
