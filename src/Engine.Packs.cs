@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace FendeTia;
 
@@ -30,8 +29,7 @@ internal partial class Engine
             if (rn == null) return null;
             var ms = new MemoryStream();
             using (var fs = asm.GetManifestResourceStream(rn)!) fs.CopyTo(ms);
-            using (var sha = SHA256.Create())
-                if (BitConverter.ToString(sha.ComputeHash(ms.ToArray())).Replace("-", "").ToLowerInvariant() != PackHash[name]) return null;
+            if (Sha256Hex(ms.ToArray()) != PackHash[name]) return null;
             using var zip = new ZipArchive(ms, ZipArchiveMode.Read);
             return zip.Entries.OrderBy(en => en.FullName, StringComparer.Ordinal).Select(en =>
             {
