@@ -68,7 +68,7 @@ namespace FendeTia
         /// below-normal background thread. The job works from its own copy of frameBmp, so later
         /// template switches can retire frameBmp without affecting it.
         /// </summary>
-        void StartBake(int idx)
+        internal void StartBake(int idx)
         {
             bakeCts?.Cancel();
             int snapGen = ++bakeGen;

@@ -57,7 +57,7 @@ internal partial class Engine
 
     // ── 动态预览 ─────────────────────────────────────────────────────────────
     private bool animating = true, dynamicMode = true;
-    private int bakeFrames = 132;
+    internal int bakeFrames = 132;
     private Stopwatch fpsSw = new();
     private Rectangle frameRect = Rectangle.Empty;
     private byte[][]? packFrames;                // 资源包画面源
