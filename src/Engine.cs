@@ -192,7 +192,7 @@ internal partial class Engine
     private int bakeHarm = 3;
     private readonly object coeffsLock = new();
 
-    private System.Drawing.FontFamily TextFamily(int idx)
+    internal System.Drawing.FontFamily TextFamily(int idx)
     {
         idx = Math.Max(0, Math.Min(FontFiles.Length - 1, idx));
         if (fontFams[idx] != null) return fontFams[idx]!;
