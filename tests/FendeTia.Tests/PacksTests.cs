@@ -29,18 +29,14 @@ public class PacksTests
         return e;
     }
 
-    /// <summary>
-    /// Runs posted actions until done, 20 s at most. Until [warp] lands, StartBake (the last step of
-    /// CommitTemplate) throws its NotImplementedException; that one alone is let through.
-    /// </summary>
+    /// <summary>Runs posted actions until done, 20 s at most.</summary>
     private static void Pump(ConcurrentQueue<Action> ui, Func<bool> done)
     {
         var sw = Stopwatch.StartNew();
         while (!done())
         {
             Assert.True(sw.ElapsedMilliseconds < 20000, "timed out");
-            while (ui.TryDequeue(out var a))
-                try { a(); } catch (NotImplementedException x) when (x.Message == "[warp]") { }
+            while (ui.TryDequeue(out var a)) a();
             Thread.Sleep(10);
         }
     }
@@ -66,7 +62,7 @@ public class PacksTests
             Assert.Equal(size, e.tsBar.Value);
             Assert.Equal(new[] { i }, e.thumbBtns.Where(b => b.Selected).Select(b => b.Index));
         }
-        e.uiDisposed = true;
+        e.Shutdown();
     }
 
     [Fact]
@@ -80,6 +76,7 @@ public class PacksTests
         e.LoadTemplate(0);
         Pump(ui, () => e.previewLoadAttempts > 0);
         e.uiDisposed = true; // 停掉自动重试
+        e.Shutdown();
         Assert.Equal(1, e.previewLoadAttempts);
         Assert.Equal(24, e.tpl);
         Assert.Equal(24, e.loadedTpl);
