@@ -70,7 +70,7 @@ internal partial class Engine
     }
 
     /// <summary>
-    /// Downloads the offered installer to path with progress through UpdateProgress (percent, text),
+    /// Downloads the offered installer to path with progress through UpdateProgress (fraction, text),
     /// then checks its SHA-256 against the offer: a mismatch deletes the file and throws.
     /// </summary>
     internal async Task DownloadUpdate(Dictionary<string, string> offer, string path)
@@ -91,7 +91,7 @@ internal partial class Engine
                 var pct = total > 0 ? (int)(done * 100 / total) : 0;
                 if (pct == shown) continue;
                 shown = pct;
-                PostToUi(() => UpdateProgress?.Invoke(pct, "正在下载更新… " + pct + "%"));
+                PostToUi(() => UpdateProgress?.Invoke(pct / 100d, "正在下载更新… " + pct + "%"));
             }
         }
         if (!string.Equals(Sha256Hex(File.ReadAllBytes(path)), CfgGet(offer, "sha256", ""), StringComparison.OrdinalIgnoreCase))

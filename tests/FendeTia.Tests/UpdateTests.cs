@@ -27,7 +27,7 @@ public class UpdateTests
         var got = Path.Combine(e.cfgDir, "setup.exe");
         await e.DownloadUpdate(offer!, got);
         Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(got));
-        Assert.Equal(100, progress.Last());
+        Assert.Equal(1, progress.Last());
 
         File.WriteAllBytes(installer, new byte[] { 1, 2, 3 }); // the served file no longer has the offered hash
         var again = Path.Combine(e.cfgDir, "again.exe");
