@@ -147,10 +147,10 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
         /// Fixed RGB colours for the dark background, card surface, accent pink and lighter pink
         /// text.
         /// </summary>
-        private static readonly Color Bg = Color.FromArgb(23, 19, 31);
-        private static readonly Color Card = Color.FromArgb(32, 27, 46);
-        private static readonly Color Pink = Color.FromArgb(255, 126, 182);
-        private static readonly Color PinkText = Color.FromArgb(255, 185, 210);
+        internal static readonly Color Bg = Color.FromArgb(23, 19, 31);
+        internal static readonly Color Card = Color.FromArgb(32, 27, 46);
+        internal static readonly Color Pink = Color.FromArgb(255, 126, 182);
+        internal static readonly Color PinkText = Color.FromArgb(255, 185, 210);
 
         /// <summary>
         /// Only g02 and g03 have entries. Each entry is a list of (x, y, r) triples, so g02 has two
