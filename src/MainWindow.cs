@@ -393,7 +393,7 @@ internal sealed class MainWindow : Window
             photoLayer.Clip = new EllipseGeometry(new Point(t.PhotoCx, t.PhotoCy), t.PhotoR + 6, t.PhotoR + 6);
             textDirty = true;
         }
-        engine.PreviewDisplayWidthPx = t.W * Math.Min(host.ActualWidth / t.W, host.ActualHeight / t.H) * engine.PreviewZoom;
+        engine.PreviewDisplayWidthPx = t.W * Math.Min(host.ActualWidth / t.W, host.ActualHeight / t.H);   // DIP；乘 PreviewZoom 即设备像素
 
         // 照片层：与 PhotoScaled 同尺寸、同位置
         var p = engine.PhotoCloneForLayer();
