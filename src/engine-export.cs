@@ -285,7 +285,7 @@ internal partial class Engine
             // fallback encode.
             ParallelRenderChunk(snap, withPhoto, 0, 132, ow, oh, (i, bmp) =>
             {
-                if (cornerOk < 3) { CornersTransparent(bmp); cornerOk++; }
+                if (cornerOk is >= 0 and < 3) cornerOk = CornersTransparent(bmp) ? cornerOk + 1 : -1;
                 bmp.Save(Path.Combine(tmp, $"f{i:D3}.png"), ImageFormat.Png);
             }, onFrame);
         }
@@ -301,15 +301,15 @@ internal partial class Engine
             for (int i = 0; i < 132 && !exportCancel; i++)
             {
                 using var bmp = RenderExportFrame(snap, withPhoto, i, ow, oh);
-                if (cornerOk < 3) { CornersTransparent(bmp); cornerOk++; }
+                if (cornerOk is >= 0 and < 3) cornerOk = CornersTransparent(bmp) ? cornerOk + 1 : -1;
                 bmp.Save(Path.Combine(tmp, $"f{i:D3}.png"), ImageFormat.Png);
                 try { onFrame?.Invoke(i + 1); } catch { }
             }
         }
 
         if (exportCancel) return false;
-        // Returns true only when not cancelled and at least one frame went through the corner
-        // step.
+        // Returns true only when not cancelled, at least one frame went through the corner step,
+        // and no checked frame had an opaque corner.
         return cornerOk > 0;
         }
         finally

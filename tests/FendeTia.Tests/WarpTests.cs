@@ -142,4 +142,15 @@ public class WarpTests
         Assert.True(CornersClear(x));
         Assert.Equal(255, x.GetPixel(t.Cx, t.Cy).A);
     }
+
+    [Fact]
+    public void FramesToDirRefuseOpaqueCorners()
+    {
+        var e = TestEngine.New();
+        int i = Index("b01");
+        e.tpl = i;
+        e.frameBmp = new Bitmap(Engine.Tpls[i].W, Engine.Tpls[i].H, PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(e.frameBmp)) g.Clear(Color.Gold);
+        Assert.False(e.RenderFramesToDir(false, TestEngine.TempDir()));
+    }
 }
