@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using Xunit;
 
@@ -40,5 +41,20 @@ public class BuildTests
         var e = new Engine { cfgDir = dir };
         e.LoadCfg();
         Assert.Empty(e.cfg);
+    }
+
+    [Fact]
+    public void PhotoIsDrawnInTheCircleAtItsOffset()
+    {
+        var e = TestEngine.New();
+        var t = Engine.Tpls[e.tpl];
+        e.photo = new Bitmap(100, 100);
+        using (var g = Graphics.FromImage(e.photo)) { g.Clear(Color.Red); g.FillRectangle(Brushes.Blue, 50, 0, 50, 100); }
+        e.ox = 40;
+        using var b = new Bitmap(t.W, t.H);
+        using (var g = Graphics.FromImage(b)) e.DrawInto(g, true, null, -1, true, false);
+        Assert.Equal(Color.Red.ToArgb(), b.GetPixel(t.PhotoCx + 20, t.PhotoCy).ToArgb());
+        Assert.Equal(Color.Blue.ToArgb(), b.GetPixel(t.PhotoCx + 60, t.PhotoCy).ToArgb());
+        Assert.Equal(0, b.GetPixel(t.PhotoCx, t.PhotoCy - t.PhotoR - 40).A);
     }
 }

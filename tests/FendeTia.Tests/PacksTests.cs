@@ -82,6 +82,7 @@ public class PacksTests
         Assert.Equal(24, e.loadedTpl);
         Assert.Same(frame, e.frameBmp);
         Assert.Equal("模板预览加载失败，正在自动重试…", e.status.Text);
+        Assert.Contains("LoadPack 返回 null", File.ReadAllText(Path.Combine(e.cfgDir, "error.log")));
     }
 
     [Fact]
