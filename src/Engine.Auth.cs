@@ -41,11 +41,9 @@ internal partial class Engine
     /// </summary>
     internal bool LocalAuthValid()
     {
-        if (CfgGet(cfg, "token", "") == "" || CfgGet(cfg, "device", "") != DeviceId()) return false;
-        var expires = long.TryParse(CfgGet(cfg, "expires", "0"), out var v) ? v : 0L;
-        if (expires != 0 && expires * 1000 <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) return false;
-        verified = true;
-        return true;
+        if (CfgGet(cfg, "device", "") != DeviceId()) return false;
+        verified = true;          // Authorized() 按同一规则查 token 与到期
+        return verified = Authorized();
     }
 
     /// <summary>

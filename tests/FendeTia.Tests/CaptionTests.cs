@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Xunit;
 
 namespace FendeTia.Tests;
@@ -16,11 +15,7 @@ public class CaptionTests
     {
         using var b = new Bitmap(t.W, t.H, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(b)) e.DrawInto(g, false, snap, ph, false, true);
-        var d = b.LockBits(new Rectangle(0, 0, t.W, t.H), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        var px = new int[t.W * t.H];
-        Marshal.Copy(d.Scan0, px, 0, px.Length);
-        b.UnlockBits(d);
-        return px;
+        return TestEngine.Pixels(b);
     }
 
     [Fact]

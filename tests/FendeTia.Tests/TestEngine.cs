@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 
 namespace FendeTia.Tests;
@@ -18,5 +20,15 @@ internal static class TestEngine
         var e = new Engine { cfgDir = dir ?? TempDir() };
         e.cfg.Clear();
         return e;
+    }
+
+    /// <summary>The bitmap's pixels as ARGB ints, row by row.</summary>
+    public static int[] Pixels(Bitmap b)
+    {
+        var p = new int[b.Width * b.Height];
+        var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        System.Runtime.InteropServices.Marshal.Copy(d.Scan0, p, 0, p.Length);
+        b.UnlockBits(d);
+        return p;
     }
 }

@@ -27,15 +27,6 @@ public class WarpTests
         return b;
     }
 
-    static int[] Pixels(Bitmap b)
-    {
-        var p = new int[b.Width * b.Height];
-        var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        System.Runtime.InteropServices.Marshal.Copy(d.Scan0, p, 0, p.Length);
-        b.UnlockBits(d);
-        return p;
-    }
-
     static bool CornersClear(Bitmap b) => new[] { (0, 0), (b.Width - 1, 0), (0, b.Height - 1), (b.Width - 1, b.Height - 1) }
         .All(c => b.GetPixel(c.Item1, c.Item2).A == 0);
 
@@ -80,10 +71,10 @@ public class WarpTests
         const double s = 0.25;
         using var src = Frame(t, (int)Math.Round(t.W * s));
         int w = src.Width;
-        var sp = Pixels(src);
+        var sp = TestEngine.Pixels(src);
         Bitmap W(double ph) => e.WarpFrame(src, t, ph, s, null);
         using Bitmap up = W(Math.PI / 2), down = W(3 * Math.PI / 2), p0 = W(0), p2 = W(2 * Math.PI);
-        int[] a = Pixels(up), b = Pixels(down);
+        int[] a = TestEngine.Pixels(up), b = TestEngine.Pixels(down);
         double still = (t.DiscR * t.R - 4) * s;
         int moved = 0;
         for (int k = 0; k < sp.Length; k++)
@@ -94,7 +85,7 @@ public class WarpTests
         }
         Assert.True(moved > sp.Length / 50, file + " moved " + moved);
         Assert.True(CornersClear(up) && CornersClear(down));
-        Assert.Equal(Pixels(p0), Pixels(p2));
+        Assert.Equal(TestEngine.Pixels(p0), TestEngine.Pixels(p2));
     }
 
     [Fact]
@@ -104,7 +95,7 @@ public class WarpTests
         var t = Engine.Tpls[Index("b01")];
         using var src = Frame(t, 500);
         using var r = e.WarpFrame(src, t, 1.3, 0.5, null);
-        Assert.Equal(Pixels(src), Pixels(r));
+        Assert.Equal(TestEngine.Pixels(src), TestEngine.Pixels(r));
     }
 
     [Fact]
