@@ -188,8 +188,11 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
             internal void Run()
             {
                 // Declared outside the try block so that both catch handlers can retire any frames
-                // already made when the bake is cancelled or fails.
+                // already made when the bake is cancelled or fails; the quick frames only until
+                // their hand-off has taken them.
                 var frames = new List<Bitmap>();
+                var quant = new List<Bitmap>();
+                bool quantPosted = false;
                 try
                 {
                     double bakeScale = engine.BakeScaleFor(t);
@@ -227,7 +230,6 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                             }
                             return bf;
                         }
-                        var quant = new List<Bitmap>();
                         for (int i = 0; i < 18; i++)
                         {
                             token.ThrowIfCancellationRequested();
@@ -256,6 +258,7 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                         {
                             engine.RetireBitmaps(quant);
                         }
+                        quantPosted = true;
                         // 主预览动画帧烘焙
                         for (int i = 0; i < bakeN; i++)
                         {
@@ -300,12 +303,15 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                 catch (OperationCanceledException)
                 {
                     // Cancellation is raised only inside the two bake loops, before the second
-                    // hand-off, so frames still belongs to this job here.
+                    // hand-off, so frames still belongs to this job here, and so does quant
+                    // before its own hand-off.
                     engine.RetireBitmaps(frames);
+                    if (!quantPosted) engine.RetireBitmaps(quant);
                 }
                 catch (Exception ex)
                 {
                     engine.RetireBitmaps(frames);
+                    if (!quantPosted) engine.RetireBitmaps(quant);
                     engine.LogErr("Bake " + t.File, ex);
                     // Without this reset a failed bake would leave the baking flag set and block
                     // the next bake.

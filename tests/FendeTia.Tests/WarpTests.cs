@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +59,32 @@ public class WarpTests
         }
         // The full set clears baking, and the unchanged bake key starts no second bake.
         Assert.False(e.baking);
+    }
+
+    [Fact]
+    public void BakeCancelledInItsQuickFramesRetiresTheOnesItMade()
+    {
+        var e = TestEngine.New();
+        e.PostToUiFunc = a => true;   // hand-offs are taken and never run
+        e.uiHandleCreated = true;
+        int i = Index("a01");
+        e.tpl = i;
+        e.frameBmp = Frame(Engine.Tpls[i], Engine.Tpls[i].W);
+        e.PreviewDisplayWidthPx = 125; e.PreviewZoom = 2;
+        e.bakeFrames = 6;
+        const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
+        var retired = (List<Bitmap>)typeof(Engine).GetField("retiredBmps", F).GetValue(e);
+        // Each bake-size warp takes coeffsLock: holding it keeps the job in its first quick frame.
+        lock (typeof(Engine).GetField("coeffsLock", F).GetValue(e))
+        {
+            e.StartBake(i);
+            Thread.Sleep(1000);
+            e.StartBake(i);   // cancels the first job
+        }
+        for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 20000; Thread.Sleep(20))
+            lock (retired) if (retired.Count > 0) break;
+        lock (retired) Assert.Single(retired);
+        e.Shutdown();
     }
 
     [Theory]
