@@ -313,9 +313,10 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                     engine.RetireBitmaps(frames);
                     if (!quantPosted) engine.RetireBitmaps(quant);
                     engine.LogErr("Bake " + t.File, ex);
-                    // Without this reset a failed bake would leave the baking flag set and block
-                    // the next bake.
-                    engine.baking = false; // 出错时复位烘焙标志
+                    // Without this reset a failed bake would leave the baking flag set and hold
+                    // off neighbour prefetching. It is cleared on the UI thread, and only while
+                    // this is still the newest bake.
+                    engine.PostToUi(() => { if (gen == engine.bakeGen) engine.baking = false; }); // 出错时复位烘焙标志
                 }
                 finally { srcCopy.Dispose(); }
             }
