@@ -492,7 +492,7 @@ namespace FendeTia
                     frames = LoadPack(Tpls[i].File);
                     if (frames != null && frames.Length > 0)
                     {
-                        try { using (var ms = new MemoryStream(frames[0])) fb = new Bitmap(DrawImage.FromStream(ms)); }
+                        try { using (var ms = new MemoryStream(frames[0])) using (var img = DrawImage.FromStream(ms)) fb = new Bitmap(img); }
                         catch (Exception xe) { LogErr("FrameAt " + Tpls[i].File, xe); fb = null; }
                     }
                 }
@@ -571,7 +571,7 @@ namespace FendeTia
                         var frames = LoadPack(Tpls[n].File);
                         if (frames == null || frames.Length == 0) continue;
                         Bitmap fb = null;
-                        try { using (var ms = new MemoryStream(frames[0])) fb = new Bitmap(DrawImage.FromStream(ms)); }
+                        try { using (var ms = new MemoryStream(frames[0])) using (var img = DrawImage.FromStream(ms)) fb = new Bitmap(img); }
                         catch { fb = null; }
                         if (fb != null)
                         {
@@ -687,7 +687,7 @@ namespace FendeTia
                         else if (quantumHit) g.DrawImage(quantumFrames[(int)Math.Round(NormPhase(ph) / (2 * Math.PI / 18)) % 18], 0, 0, t.W, t.H);
                         else g.DrawImage(f, 0, 0, t.W, t.H);
                     }
-                    else if (quantumHit) { int qi = (int)Math.Round(NormPhase(ph) / (2 * Math.PI / 18)) % 18; g.DrawImage(quantumFrames[qi], 0, 0, t.W, t.H); }
+                    else if (quantumHit) { int qi = (int)Math.Round(NormPhase(ph) / (2 * Math.PI / 18)) % 18; g.DrawImage(qi < quantumFrames.Count ? quantumFrames[qi] : f, 0, 0, t.W, t.H); }
                     else g.DrawImage(f, 0, 0, t.W, t.H);
                 }
                 else g.DrawImage(f, 0, 0, t.W, t.H);
