@@ -639,7 +639,8 @@ internal partial class Engine
         try { ExportBtnChanged?.Invoke("取消导出"); } catch { }
         SetStatus("正在生成透明视频WebM… 0/132 帧");
 
-        // Each export gets a unique temp folder, which is deleted in the final UI callback.
+        // Each export gets a unique temp folder, which is deleted in the final UI callback, or
+        // by the worker when the export is cancelled or its fallback encode fails.
         var tmp = Path.Combine(Path.GetTempPath(), "fendetia-webm-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(tmp);
         // A background thread does not keep the process alive when the window closes.
@@ -656,7 +657,7 @@ internal partial class Engine
                     pipeRaw = ExportWebMPipe(withPhoto, ff, outPath, tmp, i => PostToUi(() => SetStatus("正在生成透明视频WebM… " + i + "/132 帧")));
                 }
                 catch (Exception e) { pipeRaw = 0; LogErr("ExportWebMPipe", e); lastExportError = DescribeError(e); }
-                if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); try { Directory.Delete(tmp, true); } catch { } return; }
                 // 1 and -2 are final outcomes. Any other result falls back to the PNG sequence.
                 if (pipeRaw == 1 || pipeRaw == -2) pngOk = pipeRaw;
                 else
@@ -666,7 +667,7 @@ internal partial class Engine
                     // A false result that is not a cancel is reported as a failed corner check.
                     if (!RenderFramesToDir(withPhoto, tmp, i => PostToUi(() => SetStatus("正在生成透明帧序列… " + i + "/132 帧"))))
                     {
-                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); try { Directory.Delete(tmp, true); } catch { } return; }
                         PostToUi(() => ShowMsg("导出失败：四角未确认透明（照片放大时可能遮住源透明边）。已放弃导出以免输出灰底。请用点击视角或退出后再试。", "dh头像框", MessageBoxButton.OK));
                         PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明校验失败，已放弃（输出灰底留 PNG 序列）"); });
                         return;
@@ -679,9 +680,10 @@ internal partial class Engine
                                   + $"-cpu-used {Vp9CpuUsed} -threads {Vp9Threads} -cues_to_front 1 -an \"{outPath}\"";
                     if (!RunFfmpeg(ff, args, "ffmpeg-webm.log"))
                     {
-                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); return; }
+                        if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); try { Directory.Delete(tmp, true); } catch { } return; }
                         PostToUi(() => ShowMsg("导出失败：视频编码出错，详见日志：\n%LOCALAPPDATA%\\fendetia\\logs\\ffmpeg-webm.log", "dh头像框", MessageBoxButton.OK));
                         PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("透明视频生成失败（日志：logs\\ffmpeg-webm.log）"); });
+                        try { Directory.Delete(tmp, true); } catch { }
                         return;
                     }
                     pngOk = 1;
