@@ -19,8 +19,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DrawImage = System.Drawing.Image;
-using DrawFont = System.Drawing.Font;
 
 namespace FendeTia
 {
@@ -319,7 +317,7 @@ namespace FendeTia
                             // The stream, the decoded image and the full-size copy are all
                             // disposed. Only the scaled thumbnail survives the block.
                             using (var ms = new MemoryStream(pgs[i]))
-                            using (var img = DrawImage.FromStream(ms))
+                            using (var img = Image.FromStream(ms))
                             using (var whole = new Bitmap(img))
                                 thb = ThumbOf(whole, 84, 66);
                             pending.Add((i, thb));
@@ -492,7 +490,7 @@ namespace FendeTia
                     frames = LoadPack(Tpls[i].File);
                     if (frames != null && frames.Length > 0)
                     {
-                        try { using (var ms = new MemoryStream(frames[0])) using (var img = DrawImage.FromStream(ms)) fb = new Bitmap(img); }
+                        try { using (var ms = new MemoryStream(frames[0])) using (var img = Image.FromStream(ms)) fb = new Bitmap(img); }
                         catch (Exception xe) { LogErr("FrameAt " + Tpls[i].File, xe); fb = null; }
                     }
                 }
@@ -571,7 +569,7 @@ namespace FendeTia
                         var frames = LoadPack(Tpls[n].File);
                         if (frames == null || frames.Length == 0) continue;
                         Bitmap fb = null;
-                        try { using (var ms = new MemoryStream(frames[0])) using (var img = DrawImage.FromStream(ms)) fb = new Bitmap(img); }
+                        try { using (var ms = new MemoryStream(frames[0])) using (var img = Image.FromStream(ms)) fb = new Bitmap(img); }
                         catch { fb = null; }
                         if (fb != null)
                         {
@@ -710,12 +708,12 @@ namespace FendeTia
                     using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     {
                         int sfont = snap != null ? snap.FontIdx : textFont;
-                        DrawFont fd;
+                        Font fd;
                         // Shrinks the font by 4 px until the caption fits. It stops at 24 px or
                         // below even if the text is still too wide; for example 46 → 42 → … → 22.
                         for (; ; )
                         {
-                            fd = new DrawFont(TextFamily(sfont), sz, TextStyle(sfont), GraphicsUnit.Pixel);
+                            fd = new Font(TextFamily(sfont), sz, TextStyle(sfont), GraphicsUnit.Pixel);
                             if (g.MeasureString(rt, fd).Width <= max || sz <= 24) break;
                             fd.Dispose(); sz -= 4;
                         }
