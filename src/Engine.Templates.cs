@@ -12,13 +12,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using SD = System.Drawing;
-using SDI = System.Drawing.Imaging;
-using SDD = System.Drawing.Drawing2D;
 using Color = System.Drawing.Color;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
