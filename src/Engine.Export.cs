@@ -64,7 +64,7 @@ internal partial class Engine
                 // overlap by 0.2° and the tail draws without gaps. Arc 1 starts 180° opposite and
                 // uses -deg, so it turns the other way.
                 float startAngle = arc == 0 ? (float)(deg - i * 3.2) : (float)(-deg + 180 + i * 3.2);
-                g.DrawArc(pen, (float)(t.Cx - t.R), (float)(t.Cy - t.R), (float)(t.R * 2), (float)(t.R * 2), startAngle, 3.4f);
+                g.DrawArc(pen, t.Cx - t.R, t.Cy - t.R, t.R * 2, t.R * 2, startAngle, 3.4f);
             }
         }
 

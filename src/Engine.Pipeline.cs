@@ -97,7 +97,7 @@ namespace FendeTia
         /// </summary>
         public Bitmap PreviewPoseBitmap(out string poseKey)
         {
-            double animPhase = animating ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d * 3.141592653589793 * 2.0 / 2.2 - 0.9 : 0;
+            double animPhase = animating ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d * Math.PI * 2.0 / 2.2 - 0.9 : 0;
             if (bakedFrames != null && bakedTpl == tpl && bakedFrames.Count > 0)
             {
                 int nb = bakeFrames;
@@ -328,7 +328,7 @@ namespace FendeTia
                         {
                             // The batch is copied before pending is cleared, because the posted
                             // callback runs later and iterates its own list.
-                            var batch = System.Linq.Enumerable.ToList(pending);
+                            var batch = pending.ToList();
                             pending.Clear();
                             if (!PasteThumbsBatch(batch))
                             {
@@ -659,7 +659,7 @@ namespace FendeTia
                 }
             }
             // 动画相位：预览随壁钟（2.2s 一周）；导出（exportPh>=0）由调用方按帧号给定
-            double ph = exportPh >= 0 ? exportPh : animating ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d * 3.141592653589793 * 2.0 / 2.2 - 0.9 : 0;
+            double ph = exportPh >= 0 ? exportPh : animating ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d * Math.PI * 2.0 / 2.2 - 0.9 : 0;
             // Baked and quick frames are used only in preview (exportPh < 0) and only when they
             // belong to the current template.
             bool bakedHit = exportPh < 0 && bakedFrames != null && bakedTpl == tpl;
@@ -702,7 +702,7 @@ namespace FendeTia
                     // and 42 % on the rest.
                     float max = t.W * (IsBigWing(t) || IsHoriz(t) ? 0.62f : 0.42f);
                     if ((exportPh >= 0 || animating) && TextAnim.ContainsKey(t.File))
-                        lock (textDrawLock) DrawTextAnim(g, t, rt, sz, max, ph, snap != null ? (Color?)snap.TextColor : null, snap != null ? snap.FontIdx : -1, snap != null ? snap.TextDy : textDy);
+                        lock (textDrawLock) DrawTextAnim(g, t, rt, sz, max, ph, snap != null ? snap.TextColor : null, snap != null ? snap.FontIdx : -1, snap != null ? snap.TextDy : textDy);
                     else // 静帧/单色：描边 + 填充，文字路径按内容/字号/颜色/字体/位置缓存
                     {
                     using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
