@@ -57,9 +57,8 @@ namespace FendeTia
             lock (retiredBmps) { if (retiredBmps.Count == 0) return; dead = new List<Bitmap>(retiredBmps); retiredBmps.Clear(); }
             // Each Dispose is wrapped on its own, so one failing bitmap does not stop the rest of
             // the batch.
-            var th = new Thread(() => { foreach (var b in dead) { try { b.Dispose(); } catch { } } })
-            { IsBackground = true, Priority = ThreadPriority.Lowest };
-            th.Start();
+            new Thread(() => { foreach (var b in dead) { try { b.Dispose(); } catch { } } })
+            { IsBackground = true, Priority = ThreadPriority.Lowest }.Start();
         }
         /// <summary>
         /// Cancels any running bake and bumps bakeGen, then runs a BakeJob for template idx on a
@@ -80,13 +79,10 @@ namespace FendeTia
             // its finally block.
             try { srcCopy = new Bitmap(frameBmp); }
             catch { baking = false; return; }
-            int bakeN = bakeFrames;
-            string bakeKey = BakeKeyFor(t);
-            // The new source is stored both in the field, so the next StartBake can cancel it, and
-            // in a local whose token the BakeJob checks.
-            var bakeCtsLocal = bakeCts = new CancellationTokenSource();
-            var token = bakeCtsLocal.Token;
-            var job = new BakeJob { engine = this, t = t, srcCopy = srcCopy, token = token, gen = snapGen, idx = idx, bakeN = bakeN, bakeKey = bakeKey };
+            // The new source is stored in the field, so the next StartBake can cancel it, and the
+            // BakeJob checks its token.
+            bakeCts = new CancellationTokenSource();
+            var job = new BakeJob { engine = this, t = t, srcCopy = srcCopy, token = bakeCts.Token, gen = snapGen, idx = idx, bakeN = bakeFrames, bakeKey = BakeKeyFor(t) };
             new Thread(job.Run) { IsBackground = true, Priority = ThreadPriority.BelowNormal }.Start();
         }
 
@@ -245,9 +241,8 @@ namespace FendeTia
         {
             return PostToUi(() =>
             {
-                foreach (var pr in batch)
+                foreach (var (i, thb) in batch)
                 {
-                    int i = pr.Item1; Bitmap thb = pr.Item2;
                     try
                     {
                         // The image being replaced is disposed first. If the assignment throws,

@@ -210,10 +210,9 @@ internal partial class Engine
                 using var fs = asm.GetManifestResourceStream(rn)!;
                 var data = new byte[(int)fs.Length];
                 int read = 0; while (read < data.Length) { int n = fs.Read(data, read, data.Length - read); if (n <= 0) break; read += n; }
-                int len = data.Length;
-                var p = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(len);
-                System.Runtime.InteropServices.Marshal.Copy(data, 0, p, len);
-                pfc.AddMemoryFont(p, len);
+                var p = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(data.Length);
+                System.Runtime.InteropServices.Marshal.Copy(data, 0, p, data.Length);
+                pfc.AddMemoryFont(p, data.Length);
                 ff = pfc.Families.Length > 0 ? pfc.Families[0] : new FontFamily("Microsoft YaHei UI");
             }
         }
