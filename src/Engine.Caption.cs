@@ -21,7 +21,7 @@ internal partial class Engine
         // [6] 次级动作 0 无 / 1 摇摆（弧度）/ 2 左右晃（字号倍数）；[7][8] 扫光的相位窗口；
         // [9][10] 弹跳发光的相位窗口；[11] 发光与扫光的 alpha；[12] 填充 0 纯色 / 1 上亮渐变 / 2 下暗渐变
         var p = TextAnim[t.File];
-        var r = BandRect[t.File]; // w、h 实为右边与下边（h01：314..982 × 108..292）
+        var r = BandRect[t.File]; // h01：314..982 × 108..292
         Color tc = color ?? textColor;
         int fi = fontIdx < 0 ? textFont : fontIdx;
         FontFamily ff = TextFamily(fi);
@@ -51,7 +51,7 @@ internal partial class Engine
         double env = pu > 0 && pu < 1 ? Math.Sin(Math.PI * pu) : 0;
         float ow = Math.Max(3f, L.Fs / 20f);
         var st = g.Save();
-        g.SetClip(new RectangleF((float)r.a, (float)r.b, (float)(r.w - r.a), (float)(r.h - r.b)), CombineMode.Intersect);
+        g.SetClip(new RectangleF((float)r.left, (float)r.top, (float)(r.right - r.left), (float)(r.bottom - r.top)), CombineMode.Intersect);
         using (var pen = new Pen(tc.R + tc.G + tc.B < 150 ? Color.White : Color.FromArgb(61, 42, 8), ow) { LineJoin = LineJoin.Round })
         using (var sfc = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
         {

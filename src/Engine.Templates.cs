@@ -81,9 +81,9 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
 
         /// <summary>
         /// Only the banner templates, which are those with Field "H", have an entry here. Each
-        /// tuple is read as (a, b, w, h) exactly as named. h01 to h03 share the same rectangle.
+        /// tuple is the band's left, top, right and bottom edge. h01 to h03 share the same rectangle.
         /// </summary>
-        private static readonly Dictionary<string, (double a, double b, double w, double h)> BandRect = new Dictionary<string, (double, double, double, double)> {
+        private static readonly Dictionary<string, (double left, double top, double right, double bottom)> BandRect = new Dictionary<string, (double, double, double, double)> {
             ["h01"]=(314,108,982,292), ["h02"]=(314,108,982,292), ["h03"]=(314,108,982,292),
             ["b01"]=(161,55,990,238), ["b02"]=(290,134,977,309), ["b03"]=(300,90,950,245),
             ["b04"]=(311,107,985,292), ["b05"]=(282,106,996,284), ["b06"]=(267,78,979,309)

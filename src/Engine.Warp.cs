@@ -173,13 +173,13 @@ internal partial class Engine
                 }
                 else if (ch[2] != null)
                 {
-                    // 横幅：BandRect 读作 (左, 上, 右, 下)。带内竖向波沿 x 传播（一条带 1.5 个波长），
+                    // 横幅：带内竖向波沿 x 传播（一条带 1.5 个波长），
                     // 左右两端在带内渐入渐出，上下在带外 2·Amp+8 内渐出，使带边随波一起动
-                    double fx = 0.15 * (band.w - band.a), my = 2 * t.Amp + 8;
-                    double e = Smooth(band.a, band.a + fx, X) * (1 - Smooth(band.w - fx, band.w, X))
-                             * Smooth(band.b - my, band.b, Y) * (1 - Smooth(band.h, band.h + my, Y)) * m;
+                    double fx = 0.15 * (band.right - band.left), my = 2 * t.Amp + 8;
+                    double e = Smooth(band.left, band.left + fx, X) * (1 - Smooth(band.right - fx, band.right, X))
+                             * Smooth(band.top - my, band.top, Y) * (1 - Smooth(band.bottom, band.bottom + my, Y)) * m;
                     if (e == 0) continue;
-                    double a = t.Amp * s * e, kx = 3 * Math.PI / (band.w - band.a) * (X - band.a);
+                    double a = t.Amp * s * e, kx = 3 * Math.PI / (band.right - band.left) * (X - band.left);
                     // a·sin(kx − φ) = a·sin kx·cos φ − a·cos kx·sin φ
                     ch[2][i] = (float)(a * Math.Sin(kx)); ch[3][i] = (float)(-a * Math.Cos(kx));
                 }
