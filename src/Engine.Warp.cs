@@ -25,10 +25,10 @@ internal partial class Engine
         else lock (coeffsLock)
         {
             // 烘焙尺寸的系数副本：同一模板同一缩放只算一次
-            if (bakeCh == null || bakeTpl != t.File || bakeChScale != scale)
+            if (bakeCh == null || bakeFile != t.File || bakeChScale != scale)
             {
                 bakeCh = BuildField(t, w, h, scale, bakeHarm);
-                bakeTpl = t.File; bakeChScale = scale;
+                bakeFile = t.File; bakeChScale = scale;
             }
             ch = bakeCh;
         }

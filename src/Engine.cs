@@ -188,7 +188,7 @@ internal partial class Engine
 
     private string fieldFile = "";
     private int fieldHarm = 3;
-    private string bakeTpl = "";
+    private string bakeFile = "";
     private int bakeHarm = 3;
     private readonly object coeffsLock = new();
 
