@@ -196,25 +196,25 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                     // bitmap would be 500 by 446.
                     int bw = (int)Math.Round(t.W * bakeScale);
                     int bh = (int)Math.Round(t.H * bakeScale);
-                    using (Bitmap half = new Bitmap(bw, bh, PixelFormat.Format32bppArgb))
+                    using (Bitmap scaled = new Bitmap(bw, bh, PixelFormat.Format32bppArgb))
                     {
-                        using (Graphics hg = Graphics.FromImage(half))
+                        using (Graphics sg = Graphics.FromImage(scaled))
                         {
-                            hg.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                            sg.InterpolationMode = InterpolationMode.HighQualityBicubic;
                             // Resizes the source once, so every phase warps the smaller bitmap
                             // instead of rescaling it for each frame.
-                            hg.DrawImage(srcCopy, 0, 0, bw, bh);
+                            sg.DrawImage(srcCopy, 0, 0, bw, bh);
                         }
                         // Produces one phase. If Field is not the empty string, the frame comes
-                        // from WarpFrame; otherwise it is a plain copy of half. Each call returns
+                        // from WarpFrame; otherwise it is a plain copy of scaled. Each call returns
                         // a new bitmap that the caller owns.
-                        Bitmap Quant(double ph)
+                        Bitmap BakePhase(double ph)
                         {
                             Bitmap bf;
                             if (t.Field != "")
-                                bf = engine.WarpFrame(half, t, ph, bakeScale, null);
+                                bf = engine.WarpFrame(scaled, t, ph, bakeScale, null);
                             else
-                                bf = new Bitmap(half);
+                                bf = new Bitmap(scaled);
                             using (Graphics g = Graphics.FromImage(bf))
                             {
                                 // DrawEffects works in template coordinates, so the scale maps
@@ -231,7 +231,7 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                             token.ThrowIfCancellationRequested();
                             // The 18 phases are 2π/18 apart (20 degrees), starting at −0.9
                             // radians, and each is passed through NormPhase.
-                            quant.Add(Quant(NormPhase(2.0 * Math.PI * i / 18.0 - 0.9)));
+                            quant.Add(BakePhase(NormPhase(2.0 * Math.PI * i / 18.0 - 0.9)));
                         }
                         // 量化预热缓存
                         if (!engine.PostToUi(() =>
@@ -263,7 +263,7 @@ new Tpl{File="b06",Name="紫色梦幻",W=1000,H=388,Cx=184,Cy=194,R=105,Ty=209,T
                             // radian offset as the coarse pass, so the two sets line up on the
                             // same phase grid.
                             double ph = NormPhase(2.0 * Math.PI * i / bakeN - 0.9);
-                            frames.Add(Quant(ph));
+                            frames.Add(BakePhase(ph));
                         }
 
                         if (!engine.PostToUi(() =>
