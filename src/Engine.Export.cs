@@ -647,7 +647,7 @@ internal partial class Engine
         new System.Threading.Thread(() =>
         {
             Exception workerEx = null;
-            int pngOk = -1;
+            int outcome = -1;
             try
             {
                 // 主路径：内存 BGRA 管道直送 ffmpeg
@@ -659,7 +659,7 @@ internal partial class Engine
                 catch (Exception e) { pipeRaw = 0; LogErr("ExportWebMPipe", e); lastExportError = DescribeError(e); }
                 if (exportCancel) { PostToUi(() => { exporting = false; exportCancel = false; ExportBtnChanged?.Invoke("导出WebM"); SetStatus("导出已取消"); }); try { Directory.Delete(tmp, true); } catch { } return; }
                 // 1 and -2 are final outcomes. Any other result falls back to the PNG sequence.
-                if (pipeRaw == 1 || pipeRaw == -2) pngOk = pipeRaw;
+                if (pipeRaw == 1 || pipeRaw == -2) outcome = pipeRaw;
                 else
                 {
                     // 降级：PNG 序列 → ffmpeg 编码
@@ -686,7 +686,7 @@ internal partial class Engine
                         try { Directory.Delete(tmp, true); } catch { }
                         return;
                     }
-                    pngOk = 1;
+                    outcome = 1;
                 }
             }
             catch (Exception e)
@@ -695,7 +695,7 @@ internal partial class Engine
             }
 
             // Every outcome that reaches this point resets the flags and button in one UI
-            // callback, and the temp folder is removed in finally. pngOk is -1 only if no outcome
+            // callback, and the temp folder is removed in finally. outcome is -1 only if none
             // was set.
             PostToUi(() =>
             {
@@ -710,19 +710,19 @@ internal partial class Engine
                         ShowMsg("导出失败：" + workerEx.Message + "\n\n也可把PNG序列交给ffmpeg，自行生成带透明的WebM。", "dh头像框", MessageBoxButton.OK);
                         SetStatus("透明视频WebM生成失败（PNG序列保留，可手动编码）");
                     }
-                    else if (pngOk == -2)
+                    else if (outcome == -2)
                     {
                         ShowMsg("导出失败：当前源不含 alpha。请换含透明通道的素材，或改用 在线页 PNG 序列导出。", "dh头像框", MessageBoxButton.OK);
                         SetStatus("无透明素材，已停止（未产出错误透明片）");
                     }
-                    else if (pngOk == 1)
+                    else if (outcome == 1)
                     {
                         ShowMsg("已保存：" + outPath, "dh头像框", MessageBoxButton.OK);
                         SetStatus("透明视频WebM就绪（四角透明校验通过）");
                     }
                     else
                     {
-                        ShowMsg("导出失败：未知路径异常（pipeRaw=" + pngOk + "）", "dh头像框", MessageBoxButton.OK);
+                        ShowMsg("导出失败：未知路径异常（pipeRaw=" + outcome + "）", "dh头像框", MessageBoxButton.OK);
                         SetStatus("导出失败");
                     }
                 }
